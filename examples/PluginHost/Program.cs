@@ -99,7 +99,7 @@ namespace PluginHost
                     processor.OnSearchForAssociatedCardContentEntries(wrapper, tokenDetails, session, null, ListAll, ref containers);
                     var keyDetails = new P11ContentEntryKeyDetails
                     {
-                        keyPairType = (args[1] == "signature") ? P11KeyPairType.CSP_SIGNATURE : P11KeyPairType.CSP_KEY_EXCHANGE,
+                        keyPairType = (args[1] == "signature") ? P11KeyPairType.CSP_SIGNATURE : (args[1] == "exchange") ? P11KeyPairType.CSP_KEY_EXCHANGE : P11KeyPairType.CSP_UNDEFINED,
                         keyPairSize = (P11KeyPairSize)((args.Length > 2) ? int.Parse(args[2]) : 2048),
                         P11KeyType = CK_KEY_TYPE.CKK_RSA
                     };

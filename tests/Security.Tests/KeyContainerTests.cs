@@ -4,6 +4,7 @@ using System.Text;
 using HSPKCS11Utils;
 using HSPKCS11Wrapper;
 using HSSCProc;
+using SmartCardInfo;
 using Xunit;
 
 namespace Security.Tests
@@ -68,7 +69,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void AFifthContainerFindsNoSpaceAndCreatesNothing()
+        public void TheContainerLimitIsFourUnlessTheAppletSaysOtherwise()
         {
             uint publicKey;
             byte[] asn1PublicKey;
@@ -78,6 +79,12 @@ namespace Security.Tests
             Assert.Equal(PKCS11ReturnCode.CONTENT_MGMT_NO_SPACE_AVAIL, Create("c4", P11KeyPairType.CSP_KEY_EXCHANGE, List(), out publicKey, out asn1PublicKey));
             Assert.Equal(0u, publicKey);
             Assert.Equal(4, List().Count);
+
+            // An applet that says how many containers it holds sets the limit instead.
+            var applet = new AppletInfo { MaxKeyContainers = 5 };
+            TokenDetails.cardInfo = new CardInfo { CardFeatures = new CardFeatures { ActiveAppletDefinition = new AppletDefinition { Applets = new List<IAppletInfo> { applet } } } };
+            Assert.Equal(PKCS11ReturnCode.CKR_OK, Create("c4", P11KeyPairType.CSP_KEY_EXCHANGE, List(), out publicKey, out asn1PublicKey));
+            Assert.Equal(PKCS11ReturnCode.CONTENT_MGMT_NO_SPACE_AVAIL, Create("c5", P11KeyPairType.CSP_KEY_EXCHANGE, List(), out publicKey, out asn1PublicKey));
         }
 
         [Fact]
