@@ -70,11 +70,21 @@ namespace HSPKCS11Utils
         /// </summary>
         public PKCS11ReturnCode hasAttributeWithValue(CK_ATTRIBUTE_TYPE type, P11ATTRIBVALSRCH search, byte[] value, int length)
         {
-            CK_ATTRIBUTE? attribute;
-            if ((findAttribute(type, out attribute) == PKCS11ReturnCode.CKR_OK) && (attribute.Value.ulValueLen == length) &&
-                ConversionUtilities.IntPtrToByteArray(attribute.Value.pValue, length).SequenceEqual(value.Take(length)))
+            byte[] attributeValue = getAttributeValue(type);
+            if ((attributeValue != null) && (attributeValue.Length == length) && attributeValue.SequenceEqual(value.Take(length)))
                 return PKCS11ReturnCode.CKR_OK;
             return PKCS11ReturnCode.CONTENT_ASSOCOBJ_MISSING;
+        }
+
+        /// <summary>
+        /// A copy of the attribute's value; null when the object has no such attribute.
+        /// </summary>
+        internal byte[] getAttributeValue(CK_ATTRIBUTE_TYPE type)
+        {
+            CK_ATTRIBUTE? attribute;
+            if (findAttribute(type, out attribute) != PKCS11ReturnCode.CKR_OK)
+                return null;
+            return ConversionUtilities.IntPtrToByteArray(attribute.Value.pValue, (int)attribute.Value.ulValueLen);
         }
     }
 }

@@ -161,7 +161,7 @@ namespace HSSCProc
                     throw new PKCS11Exception("C_GenerateKeyPair failed", returnCode);
 
                 var publicKey = new PKCS11ObjectContainer(wrapper, session, publicKeyHandle);
-                var rsaParameters = new RSAParameters { Modulus = attributeValue(publicKey, CK_ATTRIBUTE_TYPE.CKA_MODULUS), Exponent = attributeValue(publicKey, CK_ATTRIBUTE_TYPE.CKA_PUBLIC_EXPONENT) };
+                var rsaParameters = new RSAParameters { Modulus = publicKey.getAttributeValue(CK_ATTRIBUTE_TYPE.CKA_MODULUS), Exponent = publicKey.getAttributeValue(CK_ATTRIBUTE_TYPE.CKA_PUBLIC_EXPONENT) };
                 if ((rsaParameters.Modulus == null) || (rsaParameters.Exponent == null))
                     throw new PKCS11Exception("The public key's modulus or exponent can not be read", PKCS11ReturnCode.VALUE_CONVERSION_FAILED);
                 using (RSA rsa = RSA.Create(rsaParameters))
@@ -246,7 +246,7 @@ namespace HSSCProc
                 if ((wrapper == null) || (dataObject == null))
                     throw new PKCS11Exception("One or more calling arguments is invalid", PKCS11ReturnCode.CKR_ARGUMENTS_BAD);
 
-                byte[] label = attributeValue(dataObject, CK_ATTRIBUTE_TYPE.CKA_LABEL) ?? new byte[0];
+                byte[] label = dataObject.getAttributeValue(CK_ATTRIBUTE_TYPE.CKA_LABEL) ?? new byte[0];
                 returnCode = OnFilterAssociationID(wrapper, tokenDetails, label);
                 if (returnCode == PKCS11ReturnCode.ASSOCIATIONID_SKIPPED)
                     return PKCS11ReturnCode.CONTENT_ENTRY_NOT_PRESENT;
@@ -278,7 +278,7 @@ namespace HSSCProc
                     flags |= P11ContentEntryFlags.P11CONT_KEYPAIR_PRESENT;
                     // The key pair belongs together when both keys have the same modulus.
                     if (!searchCriteria.HasFlag(P11CONTENTSRCH.COMPLETE_CONTENT_VERIFY) ||
-                        (attributeValue(objects[0], CK_ATTRIBUTE_TYPE.CKA_MODULUS)?.SequenceEqual(attributeValue(objects[1], CK_ATTRIBUTE_TYPE.CKA_MODULUS) ?? new byte[0]) == true))
+                        (objects[0].getAttributeValue(CK_ATTRIBUTE_TYPE.CKA_MODULUS)?.SequenceEqual(objects[1].getAttributeValue(CK_ATTRIBUTE_TYPE.CKA_MODULUS) ?? new byte[0]) == true))
                         flags |= P11ContentEntryFlags.P11CONT_KEYPAIR_VALID;
                 }
                 if (objects[2] != null)
@@ -425,14 +425,6 @@ namespace HSSCProc
         private static CK_ATTRIBUTE[] presentAttributes(CK_ATTRIBUTE?[] template)
         {
             return template.Where(a => a != null).Select(a => a.Value).ToArray();
-        }
-
-        private static byte[] attributeValue(PKCS11ObjectContainer objCont, CK_ATTRIBUTE_TYPE type)
-        {
-            CK_ATTRIBUTE? attribute;
-            if (objCont.findAttribute(type, out attribute) != PKCS11ReturnCode.CKR_OK)
-                return null;
-            return ConversionUtilities.IntPtrToByteArray(attribute.Value.pValue, (int)attribute.Value.ulValueLen);
         }
 
         private static PKCS11ReturnCode logException(Exception ex)
