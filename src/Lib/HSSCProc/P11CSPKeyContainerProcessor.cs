@@ -277,8 +277,9 @@ namespace HSSCProc
                 {
                     flags |= P11ContentEntryFlags.P11CONT_KEYPAIR_PRESENT;
                     // The key pair belongs together when both keys have the same modulus.
+                    byte[] modulus = objects[0].getAttributeValue(CK_ATTRIBUTE_TYPE.CKA_MODULUS);
                     if (!searchCriteria.HasFlag(P11CONTENTSRCH.COMPLETE_CONTENT_VERIFY) ||
-                        (objects[0].getAttributeValue(CK_ATTRIBUTE_TYPE.CKA_MODULUS)?.SequenceEqual(objects[1].getAttributeValue(CK_ATTRIBUTE_TYPE.CKA_MODULUS) ?? new byte[0]) == true))
+                        ((modulus != null) && modulus.SequenceEqual(objects[1].getAttributeValue(CK_ATTRIBUTE_TYPE.CKA_MODULUS) ?? new byte[0])))
                         flags |= P11ContentEntryFlags.P11CONT_KEYPAIR_VALID;
                 }
                 if (objects[2] != null)
