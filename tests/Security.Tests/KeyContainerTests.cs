@@ -133,12 +133,14 @@ namespace Security.Tests
             uint publicKey;
             byte[] asn1PublicKey;
             Assert.Equal(PKCS11ReturnCode.CKR_OK, Create("alpha1", P11KeyPairType.CSP_KEY_EXCHANGE, null, out publicKey, out asn1PublicKey));
+            Assert.Equal(PKCS11ReturnCode.CKR_OK, Create("alpha2", P11KeyPairType.CSP_SIGNATURE, null, out publicKey, out asn1PublicKey));
+            Assert.Equal(PKCS11ReturnCode.CKR_OK, Create("beta", P11KeyPairType.CSP_KEY_EXCHANGE, null, out publicKey, out asn1PublicKey));
 
             Assert.NotEqual(PKCS11ReturnCode.CKR_OK, Delete("alpha", false));
             Assert.NotEqual(PKCS11ReturnCode.CKR_OK, Delete("alpha12", true));
             Assert.Equal(ValidKeyPair, Containers()["alpha1"]);
             Assert.Equal(PKCS11ReturnCode.CKR_OK, Delete("alpha", true));
-            Assert.Equal((P11ContentEntryFlags)0, Containers()["alpha1"]);
+            Assert.Equal(new Dictionary<string, P11ContentEntryFlags> { { "alpha1", 0 }, { "alpha2", 0 }, { "beta", ValidKeyPair } }, Containers());
         }
 
         [Fact]

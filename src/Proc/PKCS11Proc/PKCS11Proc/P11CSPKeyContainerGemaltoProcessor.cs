@@ -1522,52 +1522,55 @@ namespace GEMP11Proc
                     if ((keyContainers == null) || (keyContainers.Count <= 0))
                         throw new PKCS11Exception("P11 Container entries is invalid", PKCS11ReturnCode.CKR_GENERAL_ERROR);
 
-                    string descStr = AssociationIDString(keyContainers[0].associationID);
+                    foreach (IP11CardContentEntry keyContainer in keyContainers)
+                    {
+                        string descStr = AssociationIDString(keyContainer.associationID);
 
-                    if (keyContainers[0].certificateObject != null)
-                    {
-                        returnCode = wrapper.C_DestroyObject(hSession, keyContainers[0].certificateObject.getObjectHandle());
-                        if (returnCode != PKCS11ReturnCode.CKR_OK)
+                        if (keyContainer.certificateObject != null)
                         {
-                            returnError = returnCode;
-                            LogManager.GetCurrentClassLogger()?.Warn("Failed to destroy certificate object for key container '" + descStr + "'");
+                            returnCode = wrapper.C_DestroyObject(hSession, keyContainer.certificateObject.getObjectHandle());
+                            if (returnCode != PKCS11ReturnCode.CKR_OK)
+                            {
+                                returnError = returnCode;
+                                LogManager.GetCurrentClassLogger()?.Warn("Failed to destroy certificate object for key container '" + descStr + "'");
+                            }
                         }
-                    }
-                    // Destroy public key object if any
-                    if (keyContainers[0].publicKeyObject != null)
-                    {
-                        returnCode = wrapper.C_DestroyObject(hSession, keyContainers[0].publicKeyObject.getObjectHandle());
-                        if (returnCode != PKCS11ReturnCode.CKR_OK)
+                        // Destroy public key object if any
+                        if (keyContainer.publicKeyObject != null)
                         {
-                            returnError = returnCode;
-                            LogManager.GetCurrentClassLogger()?.Warn("Failed to destroy Public Key object for key container '" + descStr + "'");
+                            returnCode = wrapper.C_DestroyObject(hSession, keyContainer.publicKeyObject.getObjectHandle());
+                            if (returnCode != PKCS11ReturnCode.CKR_OK)
+                            {
+                                returnError = returnCode;
+                                LogManager.GetCurrentClassLogger()?.Warn("Failed to destroy Public Key object for key container '" + descStr + "'");
+                            }
                         }
-                    }
-                    // Destroy private key object if any
-                    if (keyContainers[0].privateKeyObject != null)
-                    {
-                        returnCode = wrapper.C_DestroyObject(hSession, keyContainers[0].privateKeyObject.getObjectHandle());
-                        if (returnCode != PKCS11ReturnCode.CKR_OK)
+                        // Destroy private key object if any
+                        if (keyContainer.privateKeyObject != null)
                         {
-                            returnError = returnCode;
-                            LogManager.GetCurrentClassLogger()?.Warn("Failed to destroy Private Key object for key container '" + descStr + "'");
+                            returnCode = wrapper.C_DestroyObject(hSession, keyContainer.privateKeyObject.getObjectHandle());
+                            if (returnCode != PKCS11ReturnCode.CKR_OK)
+                            {
+                                returnError = returnCode;
+                                LogManager.GetCurrentClassLogger()?.Warn("Failed to destroy Private Key object for key container '" + descStr + "'");
+                            }
                         }
-                    }
-                    // No explicit private key object, destroy key container object
-                    if ((keyContainers[0].containerObject != null) && (keyContainers[0].privateKeyObject == null))
-                    {
-                        returnCode = wrapper.C_DestroyObject(hSession, keyContainers[0].containerObject.getObjectHandle());
-                        if ((returnCode != PKCS11ReturnCode.CKR_OK) && (returnCode != PKCS11ReturnCode.CKR_OBJECT_HANDLE_INVALID))
+                        // No explicit private key object, destroy key container object
+                        if ((keyContainer.containerObject != null) && (keyContainer.privateKeyObject == null))
                         {
-                            returnError = returnCode;
-                            LogManager.GetCurrentClassLogger()?.Warn("Failed to destroy Key Container object for key container '" + descStr + "'");
-                        }
-                        // The SafeNet PKCS#11 library will actually delete objects itself where there is a key reference
-                        // stored within the key container. As such this is an acceptable condition.
-                        if (returnCode == PKCS11ReturnCode.CKR_OBJECT_HANDLE_INVALID)
-                        {
-                            LogManager.GetCurrentClassLogger()?.Warn("CKR_OBJECT_HANDLE_INVALID error could be a false positive as, the container may have already been destroyed by the Smart Card Applet. Key container '" + descStr + "'");
-                            returnCode = PKCS11ReturnCode.CKR_OK;
+                            returnCode = wrapper.C_DestroyObject(hSession, keyContainer.containerObject.getObjectHandle());
+                            if ((returnCode != PKCS11ReturnCode.CKR_OK) && (returnCode != PKCS11ReturnCode.CKR_OBJECT_HANDLE_INVALID))
+                            {
+                                returnError = returnCode;
+                                LogManager.GetCurrentClassLogger()?.Warn("Failed to destroy Key Container object for key container '" + descStr + "'");
+                            }
+                            // The SafeNet PKCS#11 library will actually delete objects itself where there is a key reference
+                            // stored within the key container. As such this is an acceptable condition.
+                            if (returnCode == PKCS11ReturnCode.CKR_OBJECT_HANDLE_INVALID)
+                            {
+                                LogManager.GetCurrentClassLogger()?.Warn("CKR_OBJECT_HANDLE_INVALID error could be a false positive as, the container may have already been destroyed by the Smart Card Applet. Key container '" + descStr + "'");
+                                returnCode = PKCS11ReturnCode.CKR_OK;
+                            }
                         }
                     }
 
