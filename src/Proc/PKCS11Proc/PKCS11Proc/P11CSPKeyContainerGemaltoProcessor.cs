@@ -808,10 +808,10 @@ namespace GEMP11Proc
                 Array.Copy(associationID, 0, idBuffer, idBufferIdx, associationID.Length);
                 idBufferIdx += associationID.Length;
                 // Step 4: Add '0x2'
-                idBuffer[idBufferIdx] = (byte)0x02;
+                idBuffer[idBufferIdx] = 0x02;
                 idBufferIdx++;
                 // Step 5: Add '0x1'
-                idBuffer[idBufferIdx] = (byte)0x01;
+                idBuffer[idBufferIdx] = 0x01;
                 idBufferIdx++;
                 // Step 6: Actual key -> 0x01 (key exchange) 0x02 (signature)
                 if (tokenDetails.keyPairType == P11KeyPairType.CSP_KEY_EXCHANGE)
@@ -885,7 +885,7 @@ namespace GEMP11Proc
                 returnCode = PKCS11CKAUtils.createAttribute(CK_ATTRIBUTE_TYPE.CKA_CLASS, (uint)ckaClass, out ckaAttrib);
                 if (returnCode != PKCS11ReturnCode.CKR_OK)
                     throw new PKCS11Exception("Failed to create CKA_CLASS attribute", returnCode);
-                tmpPublicKeyTemplate[0] = new CK_ATTRIBUTE?((CK_ATTRIBUTE)ckaAttrib);
+                tmpPublicKeyTemplate[0] = ckaAttrib;
 
                 // CKA_TOKEN
                 ckaAttrib = null;
@@ -1390,7 +1390,7 @@ namespace GEMP11Proc
 
                 // Retrieve key containers
                 returnCode = OnSearchForAssociatedCardContentEntries(wrapper, tokenDetails, hSession, null, P11CONTENTSRCH.ID_LABEL_COMPLETE_SET | P11CONTENTSRCH.TOUCH_EVERY_CONTENT | P11CONTENTSRCH.COMPLETE_CONTENT_VERIFY, ref keyContainers);
-                if ((int)returnCode == (int)PK11GEMReturnCodes.SMARTCARD_NO_CONTAINERS)
+                if (returnCode == PK11GEMReturnCodes.SMARTCARD_NO_CONTAINERS)
                     LogManager.GetCurrentClassLogger()?.Warn("Smart Card is potentially empty");
                 else
                 {
@@ -1513,7 +1513,7 @@ namespace GEMP11Proc
                 returnCode = OnSearchForAssociatedCardContentEntries(wrapper, tokenDetails, hSession, associationID, (partial ? P11CONTENTSRCH.PARTIAL_ID_LABEL_COMPLETE_SET : P11CONTENTSRCH.ID_LABEL_COMPLETE_SET) | P11CONTENTSRCH.TOUCH_EVERY_CONTENT | P11CONTENTSRCH.COMPLETE_CONTENT_VERIFY, ref keyContainers);
 
                 // Smart Card is still in a usable state but has no content entries
-                if ((int)returnCode == (int)PK11GEMReturnCodes.SMARTCARD_NO_CONTAINERS)
+                if (returnCode == PK11GEMReturnCodes.SMARTCARD_NO_CONTAINERS)
                     LogManager.GetCurrentClassLogger()?.Warn("Smart Card is potentially empty");
                 else
                 {
@@ -1923,7 +1923,7 @@ namespace GEMP11Proc
                 // Error checking
                 if (returnCode != PKCS11ReturnCode.CKR_OK)
                 {
-                    if ((int)returnCode != (int)PK11GEMReturnCodes.CONTENT_ASSOCOBJ_MISSING && (int)returnCode != (int)PK11GEMReturnCodes.SMARTCARD_NO_CONTAINERS)
+                    if (returnCode != PK11GEMReturnCodes.CONTENT_ASSOCOBJ_MISSING && returnCode != PK11GEMReturnCodes.SMARTCARD_NO_CONTAINERS)
                         throw new PKCS11Exception("enumerateCardContent failed", returnCode);
                 }
                 else
