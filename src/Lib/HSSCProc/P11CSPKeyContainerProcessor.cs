@@ -53,7 +53,7 @@ namespace HSSCProc
                                                            ref PKCS11ObjectContainer objCont, ref bool addObject, ref P11ObjectDetectedResult result);
         public abstract PKCS11ReturnCode OnAppletHasSpaceAvailable(PKCS11Wrapper wrapper, P11TokenDetails tokenDetails, List<IP11CardContentEntry> existingKeyContainers);
         public abstract PKCS11ReturnCode onCreatePopulatedKeyContainerTemplate(P11TokenDetails tokenDetails, P11ContentEntryKeyDetails keyPairDetails, byte[] associationID,
-                                                                               byte[] associationReference, out CK_ATTRIBUTE?[] outPublicKeyTemplate);
+                                                                               byte[] associationReference, out CK_ATTRIBUTE?[] outKeyContainerTemplate);
         public abstract PKCS11ReturnCode OnCreatePopulatedRSAPublicKeyTemplate(P11TokenDetails tokenDetails, P11ContentEntryKeyDetails keyPairDetails, byte[] associationID,
                                                                                out CK_ATTRIBUTE?[] outPublicKeyTemplate);
         public abstract PKCS11ReturnCode OnCreatePopulatedRSAPrivateKeyTemplate(P11TokenDetails tokenDetails, P11ContentEntryKeyDetails keyPairDetails, byte[] associationID,

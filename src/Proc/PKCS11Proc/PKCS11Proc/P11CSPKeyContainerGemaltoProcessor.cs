@@ -207,9 +207,9 @@ namespace GEMP11Proc
                     throw new PKCS11Exception("tokenDetails argument is invalid", PKCS11ReturnCode.CKR_ARGUMENTS_BAD);
                 // Get Serial No
                 SCardFunctionReturnCodes rc;
-                string removePadding = tokenDetails?.parentSlot?.slotInfo.slotDescription.Trim();
+                string readerName = tokenDetails?.parentSlot?.slotInfo.slotDescription.Trim();
 
-                if ((rc = apduInst.GetSerialNumber(removePadding, out outSerialNo)) != SCardFunctionReturnCodes.SCARDFUNCTION_OK)
+                if ((rc = apduInst.GetSerialNumber(readerName, out outSerialNo)) != SCardFunctionReturnCodes.SCARDFUNCTION_OK)
                 {
                     tmpDesc = "ISO7816 Gemalto get Serial Number failed";
                     throw new PKCS11Exception(tmpDesc, SCardReturnCodeToPKCS11ReturnCode(rc));
@@ -732,7 +732,7 @@ namespace GEMP11Proc
                 using (var shA1 = new SHA1Managed())
                 {
                     int tmpSize = associationID.Length + 8;
-                    int tmpSize1 = tmpSize;
+                    int unpaddedSize = tmpSize;
                     int modulo;
 
                     // Round = to up to multiple of 32.
@@ -742,9 +742,9 @@ namespace GEMP11Proc
                     Array.Copy(associationID, 0, tmpID, 0, associationID.Length);
                     Array.Copy(BitConverter.GetBytes(DateTime.Now.Ticks), 0, tmpID, associationID.Length, 8);
                     // Fill with random bytes
-                    if (tmpSize > tmpSize1)
+                    if (tmpSize > unpaddedSize)
                     {
-                        for (int i = tmpSize1; i < tmpSize; i++)
+                        for (int i = unpaddedSize; i < tmpSize; i++)
                             tmpID[i] = (byte)_random.Next(1, 254);
                     }
                     tmpID = shA1.ComputeHash(tmpID);
@@ -774,11 +774,11 @@ namespace GEMP11Proc
         /// <summary>
         /// Encode Content entry ID according to Gemalto specification.
         /// </summary>
-        /// <param name="tokenDetails">Key pair details</param>
+        /// <param name="keyPairDetails">Key pair details</param>
         /// <param name="associationID">Association ID</param>
         /// <param name="outContainerEntryID">Out parameter for the encoded container entry ID</param>
         /// <returns>operation result</returns>
-        protected PKCS11ReturnCode GenerateKeyContainerEntryID(P11ContentEntryKeyDetails tokenDetails,
+        protected PKCS11ReturnCode GenerateKeyContainerEntryID(P11ContentEntryKeyDetails keyPairDetails,
                                                                byte[] associationID,
                                                                out byte[] outContainerEntryID)
         {
@@ -788,9 +788,9 @@ namespace GEMP11Proc
 
             try
             {
-                if (tokenDetails == null)
+                if (keyPairDetails == null)
                     throw new PKCS11Exception("tokenDetails argument is invalid", PKCS11ReturnCode.CKR_ARGUMENTS_BAD);
-                if (tokenDetails.keyPairType == P11KeyPairType.CSP_UNDEFINED)
+                if (keyPairDetails.keyPairType == P11KeyPairType.CSP_UNDEFINED)
                     throw new PKCS11Exception("CSP Key Pair Type is invalid", PKCS11ReturnCode.CKR_ARGUMENTS_BAD);
                 if (associationID == null)
                     throw new PKCS11Exception("association ID argument is invalid", PKCS11ReturnCode.CKR_ARGUMENTS_BAD);
@@ -814,9 +814,9 @@ namespace GEMP11Proc
                 idBuffer[idBufferIdx] = 0x01;
                 idBufferIdx++;
                 // Step 6: Actual key -> 0x01 (key exchange) 0x02 (signature)
-                if (tokenDetails.keyPairType == P11KeyPairType.CSP_KEY_EXCHANGE)
+                if (keyPairDetails.keyPairType == P11KeyPairType.CSP_KEY_EXCHANGE)
                     idBuffer[idBufferIdx] = 0x01;
-                else if (tokenDetails.keyPairType == P11KeyPairType.CSP_SIGNATURE)
+                else if (keyPairDetails.keyPairType == P11KeyPairType.CSP_SIGNATURE)
                     idBuffer[idBufferIdx] = 0x02;
 
                 outContainerEntryID = idBuffer;
@@ -849,18 +849,18 @@ namespace GEMP11Proc
         /// <param name="keyPairDetails">Key Pair Details Arguments</param>
         /// <param name="associationID">Association ID. The value to be populated in the CKA_LABEL field in the Container Template.</param>
         /// <param name="associationReference">Association Reference. The value to be populated in the CKA_VALUE field in the Container Template.</param>
-        /// <param name="outPublicKeyTemplate">Out Paramter. Populated Attribute Template</param>
+        /// <param name="outKeyContainerTemplate">Out Paramter. Populated Attribute Template</param>
         /// <returns>operation result</returns>
         public override PKCS11ReturnCode onCreatePopulatedKeyContainerTemplate(P11TokenDetails tokenDetails,
                                                                                P11ContentEntryKeyDetails keyPairDetails,
                                                                                byte[] associationID,
                                                                                byte[] associationReference,
-                                                                               out CK_ATTRIBUTE?[] outPublicKeyTemplate)
+                                                                               out CK_ATTRIBUTE?[] outKeyContainerTemplate)
         {
             PKCS11ReturnCode returnCode = PKCS11ReturnCode.CKR_OK;
-            CK_ATTRIBUTE?[] tmpPublicKeyTemplate = null;
+            CK_ATTRIBUTE?[] tmpKeyContainerTemplate = null;
 
-            outPublicKeyTemplate = null;
+            outKeyContainerTemplate = null;
             try
             {
                 CK_OBJECT ckaClass = CK_OBJECT.CKO_DATA;      // Default
@@ -878,14 +878,14 @@ namespace GEMP11Proc
                 if (associationReference == null)
                     throw new PKCS11Exception("association Reference is invalid", PKCS11ReturnCode.CKR_ARGUMENTS_BAD);
 
-                tmpPublicKeyTemplate = new CK_ATTRIBUTE?[7];
+                tmpKeyContainerTemplate = new CK_ATTRIBUTE?[7];
 
                 // CKA_CLASS
                 ckaAttrib = null;
                 returnCode = PKCS11CKAUtils.createAttribute(CK_ATTRIBUTE_TYPE.CKA_CLASS, (uint)ckaClass, out ckaAttrib);
                 if (returnCode != PKCS11ReturnCode.CKR_OK)
                     throw new PKCS11Exception("Failed to create CKA_CLASS attribute", returnCode);
-                tmpPublicKeyTemplate[0] = ckaAttrib;
+                tmpKeyContainerTemplate[0] = ckaAttrib;
 
                 // CKA_TOKEN
                 ckaAttrib = null;
@@ -893,7 +893,7 @@ namespace GEMP11Proc
                 returnCode = PKCS11CKAUtils.createAttribute(CK_ATTRIBUTE_TYPE.CKA_TOKEN, boolFlag, out ckaAttrib);
                 if (returnCode != PKCS11ReturnCode.CKR_OK)
                     throw new PKCS11Exception("Failed to create CKA_TOKEN attribute", returnCode);
-                tmpPublicKeyTemplate[1] = ckaAttrib;
+                tmpKeyContainerTemplate[1] = ckaAttrib;
 
                 // CKA_PRIVATE
                 ckaAttrib = null;
@@ -901,7 +901,7 @@ namespace GEMP11Proc
                 returnCode = PKCS11CKAUtils.createAttribute(CK_ATTRIBUTE_TYPE.CKA_PRIVATE, boolFlag, out ckaAttrib);
                 if (returnCode != PKCS11ReturnCode.CKR_OK)
                     throw new PKCS11Exception("Failed to create CKA_PRIVATE attribute", returnCode);
-                tmpPublicKeyTemplate[2] = ckaAttrib;
+                tmpKeyContainerTemplate[2] = ckaAttrib;
 
                 // CKA_MODIFIABLE
                 ckaAttrib = null;
@@ -909,45 +909,45 @@ namespace GEMP11Proc
                 returnCode = PKCS11CKAUtils.createAttribute(CK_ATTRIBUTE_TYPE.CKA_MODIFIABLE, boolFlag, out ckaAttrib);
                 if (returnCode != PKCS11ReturnCode.CKR_OK)
                     throw new PKCS11Exception("Failed to create CKA_MODIFIABLE attribute", returnCode);
-                tmpPublicKeyTemplate[3] = ckaAttrib;
+                tmpKeyContainerTemplate[3] = ckaAttrib;
 
                 // CKA_APPLICATION
                 ckaAttrib = null;
                 returnCode = PKCS11CKAUtils.createAttribute(CK_ATTRIBUTE_TYPE.CKA_APPLICATION, gemAppName, out ckaAttrib);
                 if (returnCode != PKCS11ReturnCode.CKR_OK)
                     throw new PKCS11Exception("Failed to create CKA_APPLICATION attribute", returnCode);
-                tmpPublicKeyTemplate[4] = ckaAttrib;
+                tmpKeyContainerTemplate[4] = ckaAttrib;
 
                 // CKA_VALUE
                 ckaAttrib = null;
                 returnCode = PKCS11CKAUtils.createAttribute(CK_ATTRIBUTE_TYPE.CKA_VALUE, associationReference, out ckaAttrib);
                 if (returnCode != PKCS11ReturnCode.CKR_OK)
                     throw new PKCS11Exception("Failed to create CKA_VALUE attribute", returnCode);
-                tmpPublicKeyTemplate[5] = ckaAttrib;
+                tmpKeyContainerTemplate[5] = ckaAttrib;
 
                 // CKA_LABEL
                 ckaAttrib = null;
                 returnCode = PKCS11CKAUtils.createAttribute(CK_ATTRIBUTE_TYPE.CKA_LABEL, associationID, out ckaAttrib);
                 if (returnCode != PKCS11ReturnCode.CKR_OK)
                     throw new PKCS11Exception("Failed to create CKA_LABEL attribute", returnCode);
-                tmpPublicKeyTemplate[6] = ckaAttrib;
+                tmpKeyContainerTemplate[6] = ckaAttrib;
 
 
-                // Populate outPublicKeyTemplate ref.
+                // Populate outKeyContainerTemplate ref.
                 ckaAttrib = null;
-                outPublicKeyTemplate = tmpPublicKeyTemplate;
+                outKeyContainerTemplate = tmpKeyContainerTemplate;
             }
             catch (Exception ex)
             {
                 string exceptionMess = null;
 
-                if (tmpPublicKeyTemplate != null)
+                if (tmpKeyContainerTemplate != null)
                 {
-                    PKCS11CKAUtils.destroyAttributes(ref tmpPublicKeyTemplate);
-                    tmpPublicKeyTemplate = null;
+                    PKCS11CKAUtils.destroyAttributes(ref tmpKeyContainerTemplate);
+                    tmpKeyContainerTemplate = null;
                 }
 
-                outPublicKeyTemplate = null;
+                outKeyContainerTemplate = null;
 
                 if (ex.GetType() == typeof(PKCS11Exception))
                 {
@@ -1308,12 +1308,12 @@ namespace GEMP11Proc
 
                 // Simulate a P11 Content handler
                 IP11CardContentEntry tmpKeyCont = null;
-                var tmpKeyContainers = new P11CSPKeyContainerHandler();
-                returnCode = tmpKeyContainers.Initialize(this);
+                var keyContainerHandler = new P11CSPKeyContainerHandler();
+                returnCode = keyContainerHandler.Initialize(this);
 
                 if (returnCode != PKCS11ReturnCode.CKR_OK)
                     throw new PKCS11Exception("Failed to initialize P11 CSP Key Container handler", PKCS11ReturnCode.CKR_ARGUMENTS_BAD);
-                returnCode = tmpKeyContainers.GetFirstAssociatedCardContentEntryByAssociationID(wrapper, tokenDetails, session, associationID, false, out tmpKeyCont);
+                returnCode = keyContainerHandler.GetFirstAssociatedCardContentEntryByAssociationID(wrapper, tokenDetails, session, associationID, false, out tmpKeyCont);
                 if (returnCode != PKCS11ReturnCode.CKR_OK)
                     throw new PKCS11Exception("getFirstKeyContainerByName failed", PKCS11ReturnCode.CKR_ARGUMENTS_BAD);
 
@@ -1632,11 +1632,11 @@ namespace GEMP11Proc
                     throw new PKCS11Exception("tokenDetails argument is invalid", PKCS11ReturnCode.CKR_ARGUMENTS_BAD);
 
                 SCardFunctionReturnCodes tmpSCardReturnCode;
-                string removePadding = tokenDetails?.parentSlot?.slotInfo.slotDescription.Trim();
+                string readerName = tokenDetails?.parentSlot?.slotInfo.slotDescription.Trim();
 
                 // Verify the supplied Gemalto Security Store Pin. 
                 if ((tmpSCardReturnCode =
-                        apduClass.VerifyPin(removePadding,
+                        apduClass.VerifyPin(readerName,
                             userType == CK_USER_TYPE.CKU_SO
                                 ? APDUPIN.GEMALTO_SECURITY_STORE_PIN_ADMIN
                                 : APDUPIN.GEMALTO_SECURITY_STORE_PIN_USER, pinNumber, ref retries)) !=
@@ -1748,10 +1748,10 @@ namespace GEMP11Proc
                     throw new PKCS11Exception("tokenDetails argument is invalid", PKCS11ReturnCode.CKR_ARGUMENTS_BAD);
 
                 SCardFunctionReturnCodes tmpSCardReturnCode;
-                string removePadding = tokenDetails?.parentSlot?.slotInfo.slotDescription.Trim();
+                string readerName = tokenDetails?.parentSlot?.slotInfo.slotDescription.Trim();
 
                 // Change admin pin number
-                if ((tmpSCardReturnCode = apduClass.ChangeAdminPin(removePadding, oldAdminPin, newAdminPin)) != SCardFunctionReturnCodes.SCARDFUNCTION_OK)
+                if ((tmpSCardReturnCode = apduClass.ChangeAdminPin(readerName, oldAdminPin, newAdminPin)) != SCardFunctionReturnCodes.SCARDFUNCTION_OK)
                 {
                     // SafeNet PKCS#11 does not provide facilities to change the Smart Card 'SO' Security Store pin, this
                     // functionality is only provided by the Gemalto PKCS#11 module.
@@ -1814,10 +1814,10 @@ namespace GEMP11Proc
                     throw new PKCS11Exception("tokenDetails argument is invalid", PKCS11ReturnCode.CKR_ARGUMENTS_BAD);
 
                 SCardFunctionReturnCodes tmpSCardReturnCode;
-                string removePadding = tokenDetails?.parentSlot?.slotInfo.slotDescription.Trim();
+                string readerName = tokenDetails?.parentSlot?.slotInfo.slotDescription.Trim();
 
                 // Unblock user pin number
-                if ((tmpSCardReturnCode = apduClass.UnblockUserPin(removePadding, adminPin, newUserPin)) != SCardFunctionReturnCodes.SCARDFUNCTION_OK)
+                if ((tmpSCardReturnCode = apduClass.UnblockUserPin(readerName, adminPin, newUserPin)) != SCardFunctionReturnCodes.SCARDFUNCTION_OK)
                 {
                     string response = "ISO7816 Gemalto Unblock Pin failed";
                     throw new PKCS11Exception(response, SCardReturnCodeToPKCS11ReturnCode(tmpSCardReturnCode));
@@ -1870,7 +1870,7 @@ namespace GEMP11Proc
                     throw new PKCS11Exception("session is invalid", PKCS11ReturnCode.CKR_SESSION_HANDLE_INVALID);
 
                 // Register local onObjectDetectedEx callback method
-                objDetectedDelegate = delegate (PKCS11Wrapper w, P11TokenDetails d, uint s, ref PKCS11ObjectContainer objCont, ref bool addObject, ref P11ObjectDetectedResult result1)
+                objDetectedDelegate = delegate (PKCS11Wrapper w, P11TokenDetails d, uint s, ref PKCS11ObjectContainer objCont, ref bool addObject, ref P11ObjectDetectedResult result)
                 {
                     PKCS11ReturnCode entryReturnCode = PKCS11ReturnCode.CKR_OK;
                     IP11CardContentEntry tmpKeyCont = null;
@@ -1878,7 +1878,7 @@ namespace GEMP11Proc
                     try
                     {
                         // Attempt to create content entry. 
-                        entryReturnCode = processCSPKeyContainer(w, d, s, ref objCont, associationID, searchCriteria, ref tmpKeyCont, ref result1);
+                        entryReturnCode = processCSPKeyContainer(w, d, s, ref objCont, associationID, searchCriteria, ref tmpKeyCont, ref result);
 
                         // Only entries that were created or are not present are acceptable here, any other failure is unexpected.
                         if ((entryReturnCode != PKCS11ReturnCode.CKR_OK) && (entryReturnCode != PK11GEMReturnCodes.CONTENT_ENTRY_NOT_PRESENT) && (entryReturnCode != PK11GEMReturnCodes.CONTENT_ASSOCOBJ_MISSING))
@@ -1900,8 +1900,8 @@ namespace GEMP11Proc
                     catch (Exception ex)
                     {
                         string exceptionMess;
-                        if (((searchCriteria & P11CONTENTSRCH.OBJECT_COMPLETE) == P11CONTENTSRCH.SINGLE_ENTRY) && (result1 == P11ObjectDetectedResult.OBJDETECTED_CONTINUE))
-                            result1 = P11ObjectDetectedResult.OBJDETECTED_STOP;
+                        if (((searchCriteria & P11CONTENTSRCH.OBJECT_COMPLETE) == P11CONTENTSRCH.SINGLE_ENTRY) && (result == P11ObjectDetectedResult.OBJDETECTED_CONTINUE))
+                            result = P11ObjectDetectedResult.OBJDETECTED_STOP;
 
                         if (ex.GetType() == typeof(PKCS11Exception))
                         {
