@@ -183,7 +183,7 @@ namespace GEMP11Proc
         /// <param name="wrapper">Initialised PKCS#11 Wrapper object</param>
         /// <param name="tokenDetails">contains the Smart-Card details</param>
         /// <param name="session">session used to communicate with Cryptoki</param>
-        /// <param name="outSerialNo">011Out variable</param>
+        /// <param name="outSerialNo">Out variable</param>
         /// <returns>operation result</returns>
         public override PKCS11ReturnCode OnGetSerialNumber(PKCS11Wrapper wrapper,
                                                      P11TokenDetails tokenDetails,
@@ -191,7 +191,6 @@ namespace GEMP11Proc
                                                      out string outSerialNo)
         {
             PKCS11ReturnCode returnCode = PKCS11ReturnCode.CKR_OK;
-            string tmpDesc;
 
             outSerialNo = null;
             try
@@ -211,8 +210,7 @@ namespace GEMP11Proc
 
                 if ((rc = apduInst.GetSerialNumber(readerName, out outSerialNo)) != SCardFunctionReturnCodes.SCARDFUNCTION_OK)
                 {
-                    tmpDesc = "ISO7816 Gemalto get Serial Number failed";
-                    throw new PKCS11Exception(tmpDesc, SCardReturnCodeToPKCS11ReturnCode(rc));
+                    throw new PKCS11Exception("ISO7816 Gemalto get Serial Number failed", SCardReturnCodeToPKCS11ReturnCode(rc));
                 }
             }
             catch (Exception ex)
@@ -1613,7 +1611,7 @@ namespace GEMP11Proc
                                                               string pinNumber,
                                                               ref int retries)
         {
-            retries =  - 1;
+            retries = -1;
             PKCS11ReturnCode tmpReturnCode = PKCS11ReturnCode.CKR_OK;
 
             try
@@ -1755,8 +1753,7 @@ namespace GEMP11Proc
                 {
                     // SafeNet PKCS#11 does not provide facilities to change the Smart Card 'SO' Security Store pin, this
                     // functionality is only provided by the Gemalto PKCS#11 module.
-                    string response = "ISO7816 Gemalto Admin Pin Change failed";
-                    throw new PKCS11Exception(response, SCardReturnCodeToPKCS11ReturnCode(tmpSCardReturnCode));
+                    throw new PKCS11Exception("ISO7816 Gemalto Admin Pin Change failed", SCardReturnCodeToPKCS11ReturnCode(tmpSCardReturnCode));
                 }
             }
             catch (Exception ex)
@@ -1819,8 +1816,7 @@ namespace GEMP11Proc
                 // Unblock user pin number
                 if ((tmpSCardReturnCode = apduClass.UnblockUserPin(readerName, adminPin, newUserPin)) != SCardFunctionReturnCodes.SCARDFUNCTION_OK)
                 {
-                    string response = "ISO7816 Gemalto Unblock Pin failed";
-                    throw new PKCS11Exception(response, SCardReturnCodeToPKCS11ReturnCode(tmpSCardReturnCode));
+                    throw new PKCS11Exception("ISO7816 Gemalto Unblock Pin failed", SCardReturnCodeToPKCS11ReturnCode(tmpSCardReturnCode));
                 }
             }
             catch (Exception ex)
